@@ -839,18 +839,18 @@ public partial class SettingsWindow : Window
         // Indeterminate while waiting for the server, during setup and while compressing;
         // proportional only while bytes are actually leaving the machine.
         UploadProgressBar.IsIndeterminate =
-            upload.Phase != Core.Models.UploadPhase.Sending || fraction is null;
+            upload.Phase != Core.Models.UploadPhase.Uploading || fraction is null;
         UploadProgressBar.Value = (fraction ?? 0) * 100;
 
         var label = upload.Phase switch
         {
             Core.Models.UploadPhase.Preparing => "Preparing upload…",
             Core.Models.UploadPhase.Compressing => "Compressing audio…",
-            Core.Models.UploadPhase.Sending => fraction is { } f ? $"Uploading {f:P0}" : "Uploading…",
+            Core.Models.UploadPhase.Uploading => fraction is { } f ? $"Uploading {f:P0}" : "Uploading…",
             Core.Models.UploadPhase.Finalizing => "Finishing upload…",
             _ => "Uploading…",
         };
-        var detail = upload.Phase == Core.Models.UploadPhase.Sending && fraction != null
+        var detail = upload.Phase == Core.Models.UploadPhase.Uploading && fraction != null
             ? $" · {FormatMegabytes(upload.BytesSent)} / {FormatMegabytes(upload.TotalBytes)} MB"
             : "";
         if (othersWaiting > 0) detail += $" · {othersWaiting} more waiting";
@@ -914,7 +914,7 @@ public partial class SettingsWindow : Window
         }
         var isMicrophone = samples.Source == RecordingAudioSource.Microphone;
         var source = isMicrophone ? sources.Microphone : sources.SystemAudio;
-        if (source.Status != AudioSourceStatus.Active || source.Kind != samples.Kind)
+        if (source.Status != AudioSourceStatus.Capturing || source.Kind != samples.Kind)
         {
             return;
         }
@@ -947,7 +947,7 @@ public partial class SettingsWindow : Window
 
         void UpdateBar(AudioLevelBar bar, TextBlock status, AudioLevelMeter meter, AudioSourceInfo source)
         {
-            var isCapturing = sources.SessionId != null && source.Status == AudioSourceStatus.Active;
+            var isCapturing = sources.SessionId != null && source.Status == AudioSourceStatus.Capturing;
             bar.Visibility = sources.SessionId != null ? Visibility.Visible : Visibility.Collapsed;
             if (!isCapturing)
             {
@@ -965,7 +965,7 @@ public partial class SettingsWindow : Window
             }
             status.Text = level.HasSamples
                 ? level.Level > 0 ? "Capturing · signal" : "Capturing · silence"
-                : source.Kind == AudioCaptureKind.Loopback
+                : source.Kind == AudioCaptureKind.WasapiLoopback
                     ? "Capturing · no audio packets (silence)"
                     : "Capturing · waiting for audio samples";
         }
@@ -981,7 +981,7 @@ public partial class SettingsWindow : Window
 
         if (showingRecordingState)
         {
-            var microphoneAvailable = sources.Microphone.Kind == AudioCaptureKind.Default
+            var microphoneAvailable = sources.Microphone.Kind == AudioCaptureKind.WasapiMicrophone
                 || _audioDevices.Contains(sources.Microphone.Name);
             SetSourceDisplay(ListeningMicrophoneName, ListeningMicrophoneStatus, MicStatusDot, MicIconTile, null,
                 sources.Microphone, microphoneAvailable);
@@ -995,16 +995,16 @@ public partial class SettingsWindow : Window
                 && sources.Microphone.Name != selectedMicrophoneName
                 ? Visibility.Visible
                 : Visibility.Collapsed;
-            SetSystemPanelVisible(sources.SystemAudio.Status != AudioSourceStatus.Off);
+            SetSystemPanelVisible(sources.SystemAudio.Status != AudioSourceStatus.Disabled);
             var systemAvailable = sources.SystemAudio.Kind switch
             {
-                AudioCaptureKind.Selected => _audioDevices.Contains(sources.SystemAudio.Name),
-                AudioCaptureKind.Loopback => _audioOutputs.Active.Any(d => d.Id == sources.SystemAudio.DeviceId),
+                AudioCaptureKind.DirectShow => _audioDevices.Contains(sources.SystemAudio.Name),
+                AudioCaptureKind.WasapiLoopback => _audioOutputs.Active.Any(d => d.Id == sources.SystemAudio.DeviceId),
                 _ => false,
             };
             SetSourceDisplay(ListeningSystemAudioName, ListeningSystemAudioStatus, SystemStatusDot, SystemIconTile,
                 SystemIcon, sources.SystemAudio, systemAvailable,
-                fallback: sources.SystemAudio.Kind == AudioCaptureKind.Selected);
+                fallback: sources.SystemAudio.Kind == AudioCaptureKind.DirectShow);
             return;
         }
 
@@ -1040,13 +1040,13 @@ public partial class SettingsWindow : Window
     {
         name.Text = string.IsNullOrEmpty(source.Name) ? "No device available" : source.Name;
         var state = source.Status;
-        if (!available && state is AudioSourceStatus.Active or AudioSourceStatus.Starting)
+        if (!available && state is AudioSourceStatus.Capturing or AudioSourceStatus.Starting)
         {
             state = AudioSourceStatus.Unavailable;
         }
         status.Text = state switch
         {
-            AudioSourceStatus.Active => source.Detail ?? (fallback ? "Capturing · fallback device" : "Capturing"),
+            AudioSourceStatus.Capturing => source.Detail ?? (fallback ? "Capturing · fallback device" : "Capturing"),
             AudioSourceStatus.Starting => "Starting capture…",
             AudioSourceStatus.Unavailable => "Unavailable · not capturing",
             AudioSourceStatus.Failed => "Capture failed",
@@ -1054,7 +1054,7 @@ public partial class SettingsWindow : Window
         };
         var tone = state switch
         {
-            AudioSourceStatus.Active => Tone.Live,
+            AudioSourceStatus.Capturing => Tone.Live,
             AudioSourceStatus.Failed => Tone.Error,
             _ => Tone.Warning,
         };
