@@ -17,3 +17,30 @@ public abstract class TempFolderTest : IDisposable
     protected string Root { get; } = Directory.CreateTempSubdirectory("meetnotes-test-").FullName;
     public void Dispose() => Directory.Delete(Root, recursive: true);
 }
+
+/// <summary>Reads a WAV file the way a player would and measures tones in it.</summary>
+internal static class Wav
+{
+    public static (double Seconds, float[] Samples, int Rate) ReadFirstChannel(string path)
+    {
+        using var reader = new NAudio.Wave.WaveFileReader(path);
+        var provider = NAudio.Wave.WaveExtensionMethods.ToSampleProvider(reader);
+        var channels = reader.WaveFormat.Channels;
+        var all = new float[(int)(reader.SampleCount * channels)];
+        var read = provider.Read(all, 0, all.Length);
+        var samples = new float[read / channels];
+        for (var i = 0; i < samples.Length; i++) samples[i] = all[i * channels];
+        return (reader.TotalTime.TotalSeconds, samples, reader.WaveFormat.SampleRate);
+    }
+
+    /// <summary>Amplitude of one frequency between two times (Goertzel), about 0.5 for the stand-in's tone.</summary>
+    public static double ToneAmplitude(string path, double hz, double from, double to)
+    {
+        var (_, samples, rate) = ReadFirstChannel(path);
+        int start = (int)(from * rate), end = Math.Min(samples.Length, (int)(to * rate));
+        double coeff = 2 * Math.Cos(2 * Math.PI * hz / rate), s1 = 0, s2 = 0;
+        for (var i = start; i < end; i++) (s1, s2) = (samples[i] + coeff * s1 - s2, s1);
+        var power = s1 * s1 + s2 * s2 - coeff * s1 * s2;
+        return Math.Sqrt(Math.Max(0, power)) / ((end - start) / 2.0);
+    }
+}
