@@ -153,7 +153,7 @@ namespace MeetNotesRecorder.App
                     catch (Exception ex) { _logger.Error("Retention cleanup failed; will retry", ex); }
                 };
                 _retentionTimer.Start();
-                _uploader = new Uploader(_logger);
+                _uploader = new Uploader(_logger, ResolveFfmpegPath());
                 _uploadWorker = new UploadWorker(_logger, _uploadQueue, _uploader, _settingsStore);
                 _uploadWorker.Start();
 

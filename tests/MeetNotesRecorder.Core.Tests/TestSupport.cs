@@ -44,3 +44,30 @@ internal static class Wav
         return Math.Sqrt(Math.Max(0, power)) / ((end - start) / 2.0);
     }
 }
+
+/// <summary>The stand-in upload server on a free loopback port, with its own folder.</summary>
+internal static class UploadServers
+{
+    public const string Token = "test-token";
+
+    public static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    public static Stubs.StandInUploadServer Start(string folder) => new(FreePort(), Token, folder);
+
+    /// <summary>A short recording in a session folder, as the recorder leaves it after a stop.</summary>
+    public static (string Audio, string Metadata) WriteSession(SessionStore sessions, string id, double seconds)
+    {
+        var folder = sessions.CreateSessionFolder(id, DateTime.Now);
+        var audio = SessionStore.GetAudioFilePath(folder);
+        RecorderService.RunFfmpeg("ffmpeg", ["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", $"sine=frequency=440:duration={seconds}", "-ac", "2", "-c:a", "pcm_s16le", audio]);
+        sessions.WriteMetadata(folder, new Models.SessionMetadata { SessionId = id, StartedAt = DateTime.Now, DurationSeconds = seconds }, false);
+        return (audio, SessionStore.GetMetadataFilePath(folder));
+    }
+}
