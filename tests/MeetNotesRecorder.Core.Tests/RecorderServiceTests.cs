@@ -23,8 +23,8 @@ public class RecorderServiceTests : TempFolderTest
         _recorder = new RecorderService(_logger, _sessions, () => _mic, () => _system);
     }
 
-    private static Settings Chosen(string micId = "mic-1", string micName = "Headset") =>
-        new() { MicDeviceId = micId, MicDeviceName = micName, CaptureSystemAudio = true };
+    private static Settings Chosen(string micId = "mic-1", string micName = "Headset", bool systemAudio = true) =>
+        new() { MicDeviceId = micId, MicDeviceName = micName, CaptureSystemAudio = systemAudio };
 
     private string StartedFolder() =>
         Directory.GetDirectories(_sessions.SessionsRoot, _recorder.Sources.SessionId!, SearchOption.AllDirectories).Single();
@@ -128,6 +128,31 @@ public class RecorderServiceTests : TempFolderTest
         Assert.Equal(crashFolder, Assert.Single(store.GetRecordings()).Folder);
         using var segment = new WaveFileReader(Path.Combine(crashFolder, "mic-0001.rf64.wav"));
         Assert.Equal(recovered.Metadata.MicrophoneSegments[0].DurationSeconds, segment.TotalTime.TotalSeconds, 3);
+    }
+
+    [Fact]
+    public async Task Audio_settings_changed_while_recording_apply_to_it()
+    {
+        _recorder.StartRecording(Chosen(systemAudio: false), "ffmpeg");
+        var folder = StartedFolder();
+        Assert.Equal(AudioSourceStatus.Disabled, _recorder.Sources.SystemAudio.Status);
+        Thread.Sleep(400);
+
+        await _recorder.UpdateAudioSettingsAsync(Chosen("mic-2", "USB Mic"));
+        Assert.Equal(("mic-2", AudioSourceStatus.Capturing), (_recorder.Sources.Microphone.DeviceId, _recorder.Sources.Microphone.Status));
+        Assert.Equal(AudioSourceStatus.Capturing, _recorder.Sources.SystemAudio.Status);
+        Thread.Sleep(400);
+        await _recorder.UpdateAudioSettingsAsync(Chosen("mic-2", "USB Mic", systemAudio: false));
+        Assert.Equal(AudioSourceStatus.Disabled, _recorder.Sources.SystemAudio.Status);
+        await _recorder.StopRecordingAsync();
+
+        var metadata = ReadMetadata(folder);
+        Assert.Equal(["mic-1", "mic-2"], metadata.MicrophoneSegments.Select(x => x.DeviceId));
+        var system = Assert.Single(metadata.SystemAudioSegments);
+        Assert.InRange(system.OffsetSeconds, 0.35, 0.6);
+        Assert.InRange(system.DurationSeconds, 0.3, 0.55);
+        Assert.Equal([AudioSourceStatus.Disabled, AudioSourceStatus.Starting, AudioSourceStatus.Capturing, AudioSourceStatus.Disabled],
+            metadata.SystemAudioHistory.Select(x => x.Source.Status));
     }
 
     [Fact]
