@@ -215,7 +215,7 @@ public sealed class RecorderService
         }
         else if (!enabled && (track.Backend != null || track.History.Count == 0))
         {
-            CloseTrack(session, track);
+            CloseTrack(track);
             SetSource(session, track, new AudioSourceInfo("", AudioSourceStatus.Disabled));
         }
     }
@@ -237,7 +237,7 @@ public sealed class RecorderService
             }
             var device = backend.GetDefault();
             if (stopped == null && track.Input != null && device?.Id == track.Device?.Id) return;
-            CloseSegment(session, track);
+            CloseSegment(track);
             OpenDevice(session, track, device);
         }
     }
@@ -275,7 +275,7 @@ public sealed class RecorderService
         {
             _logger.Error($"[{session.Id}] Cannot capture {track.Prefix} from {device.Name}", ex);
             track.Backend!.ReportFailure(device.Id);
-            if (track.Input == input && input != null) CloseSegment(session, track);
+            if (track.Input == input && input != null) CloseSegment(track);
             else input?.Dispose();
             SetSource(session, track, new AudioSourceInfo(device.Name, AudioSourceStatus.Failed, track.Kind, device.Id, ex.Message));
         }
@@ -308,7 +308,7 @@ public sealed class RecorderService
     }
 
     /// <summary>Stops the track's input and closes its segment, keeping it in the session.</summary>
-    private void CloseSegment(Session session, Track track)
+    private static void CloseSegment(Track track)
     {
         IAudioCaptureInput? input;
         lock (track.WriteLock) (input, track.Input) = (track.Input, null);
@@ -326,9 +326,9 @@ public sealed class RecorderService
         }
     }
 
-    private void CloseTrack(Session session, Track track)
+    private static void CloseTrack(Track track)
     {
-        CloseSegment(session, track);
+        CloseSegment(track);
         track.Backend?.Dispose();
         track.Backend = null;
     }
@@ -345,8 +345,8 @@ public sealed class RecorderService
     {
         _session = null;
         _sources = RecordingSources.Idle;
-        CloseTrack(session, session.Microphone);
-        CloseTrack(session, session.SystemAudio);
+        CloseTrack(session.Microphone);
+        CloseTrack(session.SystemAudio);
         var metadata = session.Metadata;
         var segments = session.Microphone.Segments.Concat(session.SystemAudio.Segments).ToList();
         var duration = segments.Select(x => x.OffsetSeconds + x.DurationSeconds).DefaultIfEmpty(0).Max();
