@@ -32,12 +32,6 @@ public class RecorderServiceTests : TempFolderTest
     private static SessionMetadata ReadMetadata(string folder) =>
         JsonSerializer.Deserialize<SessionMetadata>(File.ReadAllText(SessionStore.GetMetadataFilePath(folder)))!;
 
-    private static void WaitFor(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++) Thread.Sleep(20);
-        Assert.True(condition());
-    }
-
     [Fact]
     public async Task Stop_mixes_both_sources_into_audio_wav_and_finishes_the_metadata()
     {
@@ -166,10 +160,10 @@ public class RecorderServiceTests : TempFolderTest
         Thread.Sleep(500);
         _system.Silent = false;
         _mic.SetDefault("mic-2");
-        WaitFor(() => _recorder.Sources.Microphone.DeviceId == "mic-2");
+        Wait.Until(() => _recorder.Sources.Microphone.DeviceId == "mic-2", 2);
         Thread.Sleep(500);
         _system.FailInputs("device unplugged");
-        WaitFor(() => File.Exists(Path.Combine(folder, "system-0002.rf64.wav")) && _recorder.Sources.SystemAudio.Status == AudioSourceStatus.Capturing);
+        Wait.Until(() => File.Exists(Path.Combine(folder, "system-0002.rf64.wav")) && _recorder.Sources.SystemAudio.Status == AudioSourceStatus.Capturing, 2);
         Thread.Sleep(300);
         await _recorder.StopRecordingAsync();
 

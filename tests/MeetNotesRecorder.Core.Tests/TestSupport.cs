@@ -71,3 +71,12 @@ internal static class UploadServers
         return (audio, SessionStore.GetMetadataFilePath(folder));
     }
 }
+
+internal static class Wait
+{
+    public static void Until(Func<bool> condition, int seconds)
+    {
+        for (var i = 0; i < seconds * 50 && !condition(); i++) Thread.Sleep(20);
+        Assert.True(condition());
+    }
+}

@@ -10,12 +10,6 @@ public class UploadTests : TempFolderTest
 {
     private readonly ListLogger _logger = new();
 
-    private static void WaitFor(Func<bool> condition, int seconds)
-    {
-        for (var i = 0; i < seconds * 10 && !condition(); i++) Thread.Sleep(100);
-        Assert.True(condition());
-    }
-
     private SettingsStore Settings(string baseUrl, string token)
     {
         var store = new SettingsStore(_logger, Root);
@@ -36,7 +30,7 @@ public class UploadTests : TempFolderTest
         using var worker = new UploadWorker(_logger, queue, new Uploader(_logger, "ffmpeg"), Settings(server.BaseUrl, UploadServers.Token));
         worker.Start();
         // The worker's first scan comes five seconds after it starts.
-        WaitFor(() => queue.GetStats().done == 1 && !File.Exists(audio), 30);
+        Wait.Until(() => queue.GetStats().done == 1 && !File.Exists(audio), 30);
 
         var folder = Path.GetDirectoryName(audio)!;
         var answer = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "server_response.json"))).RootElement;
@@ -113,7 +107,7 @@ public class UploadTests : TempFolderTest
         offline.Start();
         refused.Start();
 
-        WaitFor(() => offline.IsServerUnreachable && queue.GetStats().retry == 1, 30);
+        Wait.Until(() => offline.IsServerUnreachable && queue.GetStats().retry == 1, 30);
 
         var due = Assert.Single(offlineQueue.GetDueJobs());
         Assert.Equal((0, "pending"), (due.Attempts, due.Status));
