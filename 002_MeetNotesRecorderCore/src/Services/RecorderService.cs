@@ -111,10 +111,8 @@ public sealed class RecorderService
                 _sessions.WriteMetadata(folder, session.Metadata, false);
                 _session = session;
                 var microphone = _microphoneBackend();
-                session.Microphone.Backend = microphone;
                 microphone.Select(settings.MicDeviceId, settings.MicDeviceName);
-                microphone.Changed += () => Task.Run(() => Follow(session, session.Microphone, null));
-                OpenDevice(session, session.Microphone, microphone.GetDefault());
+                StartTrack(session, session.Microphone, microphone);
                 ApplySystemAudio(session, settings.CaptureSystemAudio);
                 _logger.Info($"[{id}] Recording started in {folder}");
             }
@@ -206,18 +204,20 @@ public sealed class RecorderService
     private void ApplySystemAudio(Session session, bool enabled)
     {
         var track = session.SystemAudio;
-        if (enabled && track.Backend == null)
-        {
-            var backend = _systemBackend();
-            track.Backend = backend;
-            backend.Changed += () => Task.Run(() => Follow(session, track, null));
-            OpenDevice(session, track, backend.GetDefault());
-        }
+        if (enabled && track.Backend == null) StartTrack(session, track, _systemBackend());
         else if (!enabled && (track.Backend != null || track.History.Count == 0))
         {
             CloseTrack(track);
             SetSource(session, track, new AudioSourceInfo("", AudioSourceStatus.Disabled));
         }
+    }
+
+    /// <summary>Gives the track its backend, follows the backend's changes and opens its device.</summary>
+    private void StartTrack(Session session, Track track, ISelectedAudioBackend backend)
+    {
+        track.Backend = backend;
+        backend.Changed += () => Task.Run(() => Follow(session, track, null));
+        OpenDevice(session, track, backend.GetDefault());
     }
 
     /// <summary>
