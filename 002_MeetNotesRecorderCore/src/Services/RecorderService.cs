@@ -236,7 +236,8 @@ public sealed class RecorderService
                 if (error != null && track.Device != null) backend.ReportFailure(track.Device.Id);
             }
             var device = backend.GetDefault();
-            if (stopped == null && track.Input != null && device?.Id == track.Device?.Id) return;
+            // Nothing to do while the same device captures, or while there is still no device.
+            if (stopped == null && device?.Id == track.Device?.Id && (track.Input != null || device == null)) return;
             CloseSegment(track);
             OpenDevice(session, track, device);
         }
@@ -246,6 +247,7 @@ public sealed class RecorderService
     {
         if (device == null)
         {
+            track.Device = null;
             SetSource(session, track, new AudioSourceInfo("", AudioSourceStatus.Unavailable, track.Kind, null, "No device available"));
             return;
         }
