@@ -45,6 +45,7 @@ public class RecorderServiceTests : TempFolderTest
         Assert.Equal(new AudioSourceInfo("Headset", AudioSourceStatus.Capturing, AudioCaptureKind.WasapiMicrophone, "mic-1"), _recorder.Sources.Microphone);
         Assert.Equal(AudioSourceStatus.Capturing, _recorder.Sources.SystemAudio.Status);
         Thread.Sleep(2000);
+        var elapsed = _recorder.Elapsed.TotalSeconds;
         var preparation = _recorder.StopRecordingAsync();
         Assert.False(_recorder.IsRecording);
         Assert.Null(_recorder.Sources.SessionId);
@@ -52,7 +53,7 @@ public class RecorderServiceTests : TempFolderTest
 
         Assert.Equal(id, stoppedId);
         Assert.Equal(SessionStore.GetAudioFilePath(folder), stoppedPath);
-        Assert.InRange(Wav.ReadFirstChannel(stoppedPath!).Seconds, 1.8, 2.3);
+        Assert.InRange(Wav.ReadFirstChannel(stoppedPath!).Seconds, elapsed - 0.2, elapsed + 0.1);
         Assert.InRange(Wav.ToneAmplitude(stoppedPath!, MicHz, 0.2, 1.8), 0.4, 0.6);
         Assert.InRange(Wav.ToneAmplitude(stoppedPath!, SystemHz, 0.2, 1.8), 0.4, 0.6);
         Assert.False(File.Exists(Path.Combine(folder, "audio.preparing.wav")));
@@ -64,8 +65,8 @@ public class RecorderServiceTests : TempFolderTest
         Assert.True(metadata.SystemAudioCaptured);
         Assert.Equal(["mic-0001.rf64.wav"], metadata.MicrophoneSegments.Select(x => x.FileName));
         Assert.Equal(["system-0001.rf64.wav"], metadata.SystemAudioSegments.Select(x => x.FileName));
-        Assert.InRange(metadata.DurationSeconds, 1.8, 2.3);
-        Assert.InRange((metadata.EndedAt - metadata.StartedAt).TotalSeconds, 1.8, 2.3);
+        Assert.InRange(metadata.DurationSeconds, elapsed - 0.2, elapsed + 0.1);
+        Assert.InRange((metadata.EndedAt - metadata.StartedAt).TotalSeconds, elapsed, elapsed + 0.1);
         Assert.Contains("amix", metadata.FfmpegArgs);
     }
 
@@ -78,6 +79,7 @@ public class RecorderServiceTests : TempFolderTest
         var id = _recorder.Sources.SessionId!;
         var folder = StartedFolder();
         Thread.Sleep(1000);
+        var elapsed = _recorder.Elapsed.TotalSeconds;
         _recorder.CancelRecording();
 
         Assert.False(_recorder.IsRecording);
@@ -88,7 +90,7 @@ public class RecorderServiceTests : TempFolderTest
         Assert.Equal(listed.Metadata.CancelledAtUtc!.Value.AddDays(7), listed.ExpiresAtUtc);
 
         var playable = store.PreparePlayback(folder, "ffmpeg");
-        using (var reader = new WaveFileReader(playable)) Assert.InRange(reader.TotalTime.TotalSeconds, 0.8, 1.3);
+        using (var reader = new WaveFileReader(playable)) Assert.InRange(reader.TotalTime.TotalSeconds, elapsed - 0.2, elapsed + 0.1);
 
         store.Send(folder, "ffmpeg", DateTime.UtcNow);
         Assert.True(queue.ContainsSession(id));
@@ -104,6 +106,7 @@ public class RecorderServiceTests : TempFolderTest
         _recorder.StartRecording(Chosen(), "ffmpeg");
         var folder = StartedFolder();
         Thread.Sleep(1000);
+        var elapsed = _recorder.Elapsed.TotalSeconds;
         // The crash: the folder as it stands mid-recording, segments unclosed, metadata "recording".
         var crashRoot = Path.Combine(Root, "crashed");
         var crashFolder = Path.Combine(crashRoot, "sessions", Path.GetRelativePath(_sessions.SessionsRoot, folder));
@@ -116,7 +119,7 @@ public class RecorderServiceTests : TempFolderTest
         var recovered = Assert.Single(store.RecoverInterrupted(DateTime.UtcNow));
 
         Assert.True(recovered.Recovered);
-        Assert.InRange(recovered.Metadata.DurationSeconds, 0.7, 1.3);
+        Assert.InRange(recovered.Metadata.DurationSeconds, elapsed - 0.3, elapsed + 0.2);
         Assert.Equal(["mic-0001.rf64.wav"], recovered.Metadata.MicrophoneSegments.Select(x => x.FileName));
         Assert.True(recovered.Metadata.SystemAudioCaptured);
         Assert.Equal(crashFolder, Assert.Single(store.GetRecordings()).Folder);
@@ -132,19 +135,24 @@ public class RecorderServiceTests : TempFolderTest
         Assert.Equal(AudioSourceStatus.Disabled, _recorder.Sources.SystemAudio.Status);
         Thread.Sleep(400);
 
+        var enabling = _recorder.Elapsed.TotalSeconds;
         await _recorder.UpdateAudioSettingsAsync(Chosen("mic-2", "USB Mic"));
+        var enabled = _recorder.Elapsed.TotalSeconds;
         Assert.Equal(("mic-2", AudioSourceStatus.Capturing), (_recorder.Sources.Microphone.DeviceId, _recorder.Sources.Microphone.Status));
         Assert.Equal(AudioSourceStatus.Capturing, _recorder.Sources.SystemAudio.Status);
         Thread.Sleep(400);
+        var disabling = _recorder.Elapsed.TotalSeconds;
         await _recorder.UpdateAudioSettingsAsync(Chosen("mic-2", "USB Mic", systemAudio: false));
+        var disabled = _recorder.Elapsed.TotalSeconds;
         Assert.Equal(AudioSourceStatus.Disabled, _recorder.Sources.SystemAudio.Status);
         await _recorder.StopRecordingAsync();
 
         var metadata = ReadMetadata(folder);
         Assert.Equal(["mic-1", "mic-2"], metadata.MicrophoneSegments.Select(x => x.DeviceId));
         var system = Assert.Single(metadata.SystemAudioSegments);
-        Assert.InRange(system.OffsetSeconds, 0.35, 0.6);
-        Assert.InRange(system.DurationSeconds, 0.3, 0.55);
+        // The segment spans the time between the two changes, measured on the recorder's clock.
+        Assert.InRange(system.OffsetSeconds, enabling, enabled);
+        Assert.InRange(system.OffsetSeconds + system.DurationSeconds, disabling - 0.15, disabled);
         Assert.Equal([AudioSourceStatus.Disabled, AudioSourceStatus.Starting, AudioSourceStatus.Capturing, AudioSourceStatus.Disabled],
             metadata.SystemAudioHistory.Select(x => x.Source.Status));
     }
@@ -156,9 +164,11 @@ public class RecorderServiceTests : TempFolderTest
         _recorder.StartRecording(Chosen("", ""), "ffmpeg");
         var folder = StartedFolder();
         Thread.Sleep(300);
+        var silentFrom = _recorder.Elapsed.TotalSeconds;
         _system.Silent = true;
         Thread.Sleep(500);
         _system.Silent = false;
+        var silentTo = _recorder.Elapsed.TotalSeconds;
         _mic.SetDefault("mic-2");
         Wait.Until(() => _recorder.Sources.Microphone.DeviceId == "mic-2", 2);
         Thread.Sleep(500);
@@ -178,8 +188,8 @@ public class RecorderServiceTests : TempFolderTest
         Assert.InRange(system[0].DurationSeconds, system[1].OffsetSeconds - 0.15, system[1].OffsetSeconds + 0.05);
         var audio = SessionStore.GetAudioFilePath(folder);
         Assert.InRange(Wav.ToneAmplitude(audio, MicHz, mic[1].OffsetSeconds + 0.1, mic[1].OffsetSeconds + 0.4), 0.4, 0.6);
-        Assert.InRange(Wav.ToneAmplitude(audio, SystemHz, 0.45, 0.7), 0, 0.05);
-        Assert.InRange(Wav.ToneAmplitude(audio, SystemHz, 0.95, 1.25), 0.4, 0.6);
+        Assert.InRange(Wav.ToneAmplitude(audio, SystemHz, silentFrom + 0.1, silentTo - 0.1), 0, 0.05);
+        Assert.InRange(Wav.ToneAmplitude(audio, SystemHz, silentTo + 0.1, silentTo + 0.4), 0.4, 0.6);
         Assert.InRange(Wav.ToneAmplitude(audio, SystemHz, system[1].OffsetSeconds + 0.05, system[1].OffsetSeconds + 0.25), 0.4, 0.6);
     }
 }
