@@ -101,11 +101,16 @@ public class RecorderServiceTests : TempFolderTest
     }
 
     [Fact]
-    public void A_recording_cut_off_by_a_crash_is_repaired_and_listed()
+    public async Task A_recording_cut_off_by_a_crash_is_repaired_and_listed()
     {
-        _recorder.StartRecording(Chosen(), "ffmpeg");
+        _recorder.StartRecording(Chosen(systemAudio: false), "ffmpeg");
         var folder = StartedFolder();
-        Thread.Sleep(1000);
+        Thread.Sleep(500);
+        // System audio switched on part-way through: its segment starts late.
+        var enabling = _recorder.Elapsed.TotalSeconds;
+        await _recorder.UpdateAudioSettingsAsync(Chosen());
+        var enabled = _recorder.Elapsed.TotalSeconds;
+        Thread.Sleep(500);
         var elapsed = _recorder.Elapsed.TotalSeconds;
         // The crash: the folder as it stands mid-recording, segments unclosed, metadata "recording".
         var crashRoot = Path.Combine(Root, "crashed");
@@ -122,6 +127,8 @@ public class RecorderServiceTests : TempFolderTest
         Assert.InRange(recovered.Metadata.DurationSeconds, elapsed - 0.3, elapsed + 0.2);
         Assert.Equal(["mic-0001.rf64.wav"], recovered.Metadata.MicrophoneSegments.Select(x => x.FileName));
         Assert.True(recovered.Metadata.SystemAudioCaptured);
+        Assert.InRange(Assert.Single(recovered.Metadata.SystemAudioSegments).OffsetSeconds, enabling, enabled);
+        Assert.Equal("Headset + system audio", recovered.Summary);
         Assert.Equal(crashFolder, Assert.Single(store.GetRecordings()).Folder);
         using var segment = new WaveFileReader(Path.Combine(crashFolder, "mic-0001.rf64.wav"));
         Assert.Equal(recovered.Metadata.MicrophoneSegments[0].DurationSeconds, segment.TotalTime.TotalSeconds, 3);

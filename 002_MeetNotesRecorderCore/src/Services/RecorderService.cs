@@ -264,6 +264,8 @@ public sealed class RecorderService
                 track.SegmentOffset = session.Now;
                 track.NextIndex++;
             }
+            // Named at once, so that recovery after a crash keeps its offset and device.
+            WriteSegments(session);
             var opened = input;
             if (input is IPositionedAudioInput positioned)
                 positioned.PositionedData += (buffer, count, position) => OnData(session, track, opened, buffer, count, position);
@@ -320,12 +322,25 @@ public sealed class RecorderService
         {
             if (track.Writer is not { } writer) return;
             writer.Dispose();
-            var format = writer.Format;
-            track.Segments.Add(new SystemAudioSegment(Path.GetFileName(track.SegmentPath!), track.SegmentOffset,
-                (double)writer.DataBytes / format.AverageBytesPerSecond, track.Device!.Id, track.Device.Name,
-                format.SampleRate, format.Channels, format.BitsPerSample));
+            track.Segments.Add(Segment(track, writer, (double)writer.DataBytes / writer.Format.AverageBytesPerSecond));
             track.Writer = null;
         }
+    }
+
+    private static SystemAudioSegment Segment(Track track, Rf64WaveFileWriter writer, double duration) =>
+        new(Path.GetFileName(track.SegmentPath!), track.SegmentOffset, duration, track.Device!.Id, track.Device.Name,
+            writer.Format.SampleRate, writer.Format.Channels, writer.Format.BitsPerSample);
+
+    /// <summary>
+    /// Rewrites the "recording" metadata with each track's closed segments and the one it writes,
+    /// whose duration stays 0 until it closes (recovery measures it).
+    /// </summary>
+    private void WriteSegments(Session session)
+    {
+        IEnumerable<SystemAudioSegment> Open(Track track) => track.Writer is { } writer ? [Segment(track, writer, 0)] : [];
+        session.Metadata.MicrophoneSegments = [.. session.Microphone.Segments, .. Open(session.Microphone)];
+        session.Metadata.SystemAudioSegments = [.. session.SystemAudio.Segments, .. Open(session.SystemAudio)];
+        _sessions.WriteMetadata(session.Folder, session.Metadata, true);
     }
 
     private static void CloseTrack(Track track)
