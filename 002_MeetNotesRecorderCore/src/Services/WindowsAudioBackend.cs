@@ -90,9 +90,8 @@ internal sealed class WindowsAudioBackend : ISelectedAudioBackend, IDisposable, 
         {
             _device = device;
             _loopback = loopback;
-            _client = device.AudioClient;
-            try { Format = _client.MixFormat; }
-            catch { _client.Dispose(); device.Dispose(); throw; }
+            try { _client = device.AudioClient; Format = _client.MixFormat; }
+            catch { _client?.Dispose(); device.Dispose(); throw; }
         }
         public void Start()
         {
