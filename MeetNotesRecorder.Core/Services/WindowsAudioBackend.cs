@@ -59,9 +59,8 @@ internal sealed class WindowsAudioBackend : ISelectedAudioBackend, IDisposable, 
     public void OnDeviceRemoved(string deviceId) => Changed?.Invoke();
     public void OnDefaultDeviceChanged(DataFlow flow, Role role, string defaultDeviceId)
     {
-        // NAudio's DataFlow has Render = 0 and Capture = 1. Only multimedia-role default changes
-        // for this direction count.
-        if ((int)flow == (_microphone ? 1 : 0) && role == Role.Multimedia) Changed?.Invoke();
+        // Only multimedia-role default changes for this direction count.
+        if (flow == (_microphone ? DataFlow.Capture : DataFlow.Render) && role == Role.Multimedia) Changed?.Invoke();
     }
     public void OnPropertyValueChanged(string deviceId, PropertyKey key) => Changed?.Invoke();
     public void Dispose()
