@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Diagnostics;
-using MeetNotesRecorder.App;
 using System.Reflection;
 using MeetNotesRecorder.App.Controls;
 using MeetNotesRecorder.App.Services;
@@ -111,10 +110,10 @@ public partial class SettingsWindow : Window
             RootGrid.Clip = new RectangleGeometry(new Rect(RootGrid.RenderSize), 11, 11);
 
         // Derive the display version from the entry assembly the single source of truth.
-        var fv = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version;
-        if (fv != null)
+        var version = Assembly.GetEntryAssembly()?.GetName().Version;
+        if (version != null)
         {
-            _versionText = $"v{fv.Major}.{fv.Minor}.{fv.Build}.{fv.Revision}";
+            _versionText = $"v{version.Major}.{version.Minor}.{version.Build}.{version.Revision}";
             Title = $"AutoRecall {_versionText}";
         }
         VersionText.Text = _versionText;
@@ -745,7 +744,7 @@ public partial class SettingsWindow : Window
     {
         var settings = _settingsStore.Current;
         var hotkey = settings.HotkeyEnabled
-            ? Services.HotkeyService.FormatHotkey(settings.HotkeyModifiers, settings.HotkeyVirtualKey)
+            ? HotkeyService.FormatHotkey(settings.HotkeyModifiers, settings.HotkeyVirtualKey)
             : "";
         // Rebuilds the key chips only when the formatted hotkey changes, or on the first call when
         // ItemsSource is still null.
@@ -753,8 +752,8 @@ public partial class SettingsWindow : Window
             return;
         _shownHotkey = hotkey;
         var parts = settings.HotkeyEnabled
-            ? Services.HotkeyService.FormatHotkeyParts(settings.HotkeyModifiers, settings.HotkeyVirtualKey)
-            : (IReadOnlyList<string>)Array.Empty<string>();
+            ? HotkeyService.FormatHotkeyParts(settings.HotkeyModifiers, settings.HotkeyVirtualKey)
+            : Array.Empty<string>();
         IdleHotkeyKeys.ItemsSource = parts;
         RecordingHotkeyKeys.ItemsSource = parts;
         IdleHotkeyCaption.Text = settings.HotkeyEnabled ? "from anywhere" : "Keyboard shortcut is off";
@@ -839,18 +838,18 @@ public partial class SettingsWindow : Window
         // Indeterminate while waiting for the server, during setup and while compressing;
         // proportional only while bytes are actually leaving the machine.
         UploadProgressBar.IsIndeterminate =
-            upload.Phase != Core.Models.UploadPhase.Uploading || fraction is null;
+            upload.Phase != UploadPhase.Uploading || fraction is null;
         UploadProgressBar.Value = (fraction ?? 0) * 100;
 
         var label = upload.Phase switch
         {
-            Core.Models.UploadPhase.Preparing => "Preparing upload…",
-            Core.Models.UploadPhase.Compressing => "Compressing audio…",
-            Core.Models.UploadPhase.Uploading => fraction is { } f ? $"Uploading {f:P0}" : "Uploading…",
-            Core.Models.UploadPhase.Finalizing => "Finishing upload…",
+            UploadPhase.Preparing => "Preparing upload…",
+            UploadPhase.Compressing => "Compressing audio…",
+            UploadPhase.Uploading => fraction is { } f ? $"Uploading {f:P0}" : "Uploading…",
+            UploadPhase.Finalizing => "Finishing upload…",
             _ => "Uploading…",
         };
-        var detail = upload.Phase == Core.Models.UploadPhase.Uploading && fraction != null
+        var detail = upload.Phase == UploadPhase.Uploading && fraction != null
             ? $" · {FormatMegabytes(upload.BytesSent)} / {FormatMegabytes(upload.TotalBytes)} MB"
             : "";
         if (othersWaiting > 0) detail += $" · {othersWaiting} more waiting";
@@ -1310,8 +1309,8 @@ public partial class SettingsWindow : Window
             _startupRegistered = StartupManager.IsRegistered();
             RunOnStartupCheckBox.IsChecked = _startupRegistered;
             _isHotkeyEnabled = s.HotkeyEnabled;
-            _hotkeyModifiers = s.HotkeyModifiers == 0 ? ModControl | ModAlt : s.HotkeyModifiers;
-            _hotkeyVirtualKey = s.HotkeyVirtualKey == 0 ? 0x52 : s.HotkeyVirtualKey;
+            _hotkeyModifiers = s.HotkeyModifiers == 0 ? Settings.DefaultHotkeyModifiers : s.HotkeyModifiers;
+            _hotkeyVirtualKey = s.HotkeyVirtualKey == 0 ? Settings.DefaultHotkeyVirtualKey : s.HotkeyVirtualKey;
             _isCapturingHotkey = false;
             HotkeyEnabledCheckBox.IsChecked = _isHotkeyEnabled;
             HideHotkeyHint();
@@ -1327,15 +1326,15 @@ public partial class SettingsWindow : Window
     private bool IsDraftDirty()
     {
         var s = _settingsStore.Current;
-        var hotkey = s.HotkeyModifiers == 0 ? ModControl | ModAlt : s.HotkeyModifiers;
-        var vk = s.HotkeyVirtualKey == 0 ? 0x52 : s.HotkeyVirtualKey;
+        var modifiers = s.HotkeyModifiers == 0 ? Settings.DefaultHotkeyModifiers : s.HotkeyModifiers;
+        var vk = s.HotkeyVirtualKey == 0 ? Settings.DefaultHotkeyVirtualKey : s.HotkeyVirtualKey;
         // Hotkey keys are compared only when the hotkey is enabled. Changing a disabled
         // combination does not mark the draft dirty.
         return (RunOnStartupCheckBox.IsChecked == true) != _startupRegistered ||
             (ShowOnStartupCheckBox.IsChecked == true) != s.ShowSettingsOnStartup ||
             CurrentApiKey != s.BearerToken ||
             _isHotkeyEnabled != s.HotkeyEnabled ||
-            (_isHotkeyEnabled && (_hotkeyModifiers != hotkey || _hotkeyVirtualKey != vk));
+            (_isHotkeyEnabled && (_hotkeyModifiers != modifiers || _hotkeyVirtualKey != vk));
     }
 
     private void UpdateDirtyState()
@@ -1489,8 +1488,8 @@ public partial class SettingsWindow : Window
 
     private void OnResetHotkeyClick(object sender, RoutedEventArgs e)
     {
-        _hotkeyModifiers = ModControl | ModAlt;
-        _hotkeyVirtualKey = 0x52;
+        _hotkeyModifiers = Settings.DefaultHotkeyModifiers;
+        _hotkeyVirtualKey = Settings.DefaultHotkeyVirtualKey;
         _isCapturingHotkey = false;
         SetHotkeyEnabled(true);
         UpdateHotkeyUi();
