@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace MeetNotesRecorder.Core.Models;
 
 public sealed record RecordingSources(

@@ -19,7 +19,7 @@ public class DeviceService
             using var enumerator = new MMDeviceEnumerator();
             var active = new List<AudioOutputDevice>();
             // Each enumerated device is disposed at once; only its id and name are kept.
-            foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active))
+            foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active))
             {
                 using (device)
                     active.Add(new AudioOutputDevice(device.ID, device.FriendlyName));
@@ -47,7 +47,7 @@ public class DeviceService
         {
             using var enumerator = new MMDeviceEnumerator();
             var active = new List<AudioOutputDevice>();
-            foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, NAudio.CoreAudioApi.DeviceState.Active))
+            foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
             {
                 using (device)
                     active.Add(new AudioOutputDevice(device.ID, device.FriendlyName));

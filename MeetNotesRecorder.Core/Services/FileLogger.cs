@@ -19,8 +19,7 @@ public class FileLogger : IAppLogger
     /// </summary>
     public void Error(string message, Exception? ex = null)
     {
-        var errorMsg = ex != null ? $"{message} | {ex}" : message;
-        Write("ERROR", errorMsg);
+        Write("ERROR", ex != null ? $"{message} | {ex}" : message);
     }
 
     private void Write(string level, string message)

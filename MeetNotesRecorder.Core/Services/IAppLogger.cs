@@ -1,7 +1,3 @@
-using MeetNotesRecorder.Core.Models;
-using System.Text.Json;
-using Microsoft.Data.Sqlite;
-
 namespace MeetNotesRecorder.Core.Services;
 
 public interface IAppLogger

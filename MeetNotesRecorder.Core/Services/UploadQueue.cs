@@ -80,8 +80,7 @@ public class UploadQueue
             WHERE status = 'failed'";
       // Timestamps are stored as round-trip "o" UTC strings, so the text comparison nextAttemptAt
       // <= $now in GetDueJobs orders them the same way as time.
-      var nowReset = DateTime.UtcNow.ToString("o");
-      resetCmd.Parameters.AddWithValue("$now", nowReset);
+      resetCmd.Parameters.AddWithValue("$now", DateTime.UtcNow.ToString("o"));
       resetCmd.ExecuteNonQuery();
 
       _logger.Info($"Upload queue DB initialized at {_dbPath}");

@@ -15,11 +15,11 @@ public class UploadWorker : IDisposable
     private readonly SettingsStore _settingsStore;
 
     private Task? _workerTask;
-    private readonly System.Threading.CancellationTokenSource _cts = new();
+    private readonly CancellationTokenSource _cts = new();
     /// <summary>
     /// Max count 1 collapses bursts of enqueues into one pending wake-up.
     /// </summary>
-    private readonly System.Threading.SemaphoreSlim _wake = new(0, 1);
+    private readonly SemaphoreSlim _wake = new(0, 1);
 
     // Server health state & next-check timing
     private static readonly TimeSpan PollInterval = TimeSpan.FromSeconds(30);
@@ -53,7 +53,7 @@ public class UploadWorker : IDisposable
         if (_wake.CurrentCount == 0)
           _wake.Release();
       }
-      catch (System.Threading.SemaphoreFullException) { /* already pending */ }
+      catch (SemaphoreFullException) { /* already pending */ }
       catch (ObjectDisposedException) { }
     }
 
