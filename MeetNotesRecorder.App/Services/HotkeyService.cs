@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
+using MeetNotesRecorder.Core.Models;
 using MeetNotesRecorder.Core.Services;
 
 namespace MeetNotesRecorder.App.Services;
@@ -24,7 +25,7 @@ public class HotkeyService : IDisposable
     private HwndSource? _hwndSource;
     private bool _registered;
     private int _currentModifiers = MOD_CONTROL | MOD_ALT;
-    private int _currentVirtualKey = 0x52; // VK_R
+    private int _currentVirtualKey = Settings.DefaultHotkeyVirtualKey;
 
     [DllImport("user32.dll", SetLastError = true)]
     private static extern bool RegisterHotKey(IntPtr hWnd, int id, uint fsModifiers, uint vk);
@@ -60,7 +61,7 @@ public class HotkeyService : IDisposable
 
         var normalizedModifiers = NormalizeModifiers(modifiers);
         // A key of zero and empty modifiers both fall back to Ctrl+Alt+R.
-        var normalizedKey = virtualKey == 0 ? 0x52 : virtualKey; // default VK_R
+        var normalizedKey = virtualKey == 0 ? Settings.DefaultHotkeyVirtualKey : virtualKey;
         // MOD_NOREPEAT goes only to the OS, so holding the keys fires once; it is never stored, so
         // FormatHotkey never sees it.
         var registerModifiers = normalizedModifiers | MOD_NOREPEAT;
@@ -78,7 +79,7 @@ public class HotkeyService : IDisposable
         return false;
     }
 
-    public bool RegisterDefault() => Register(MOD_CONTROL | MOD_ALT, 0x52);
+    public bool RegisterDefault() => Register(MOD_CONTROL | MOD_ALT, Settings.DefaultHotkeyVirtualKey);
 
     public void Disable()
     {
